@@ -61,11 +61,11 @@ placed[1].Item2.GetComponent<ZNetView>().GetZDO().Set("ShipBuild_ParentUUID".Get
 foreach ((string what, GameObject go) in placed)
 {
     WearNTear wear = go.GetComponent<WearNTear>();
-    string Health() => wear ? $"{wear.m_health}" : "broken";
+    string Health() => wear ? $"health {wear.m_health}" : "broken";
     wear.UpdateWear(1f);
     string worn = Health();
     if (wear) wear.ApplyDamage(10f, null);
     string hitless = Health();
     if (wear) wear.ApplyDamage(10f, new HitData());
-    Console.WriteLine($"{what}: health {worn} after wear, {hitless} after damage without a hit, {Health()} after a hit");
+    Console.WriteLine($"{what}: {worn} after wear, {hitless} after damage without a hit, {Health()} after a hit");
 }
