@@ -37,19 +37,18 @@ internal static class Assets
         }
 
         int count = reader.ReadInt32();
-        // Despite the name, this counts indices, three per triangle.
-        int triangles = reader.ReadInt32();
+        int indexCount = reader.ReadInt32(); // Three per triangle
         Vector3[] vertices = new Vector3[count];
         Vector3[] normals = new Vector3[count];
         Vector2[] uvs = new Vector2[count];
-        int[] indices = new int[triangles];
+        int[] indices = new int[indexCount];
 
         // Only positions are scaled, so normals stay unit length; size 2 turns (0, 0.5, 0) into
         // (0, 1, 0).
         for (int i = 0; i < count; i++) vertices[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()) * size;
         for (int i = 0; i < count; i++) normals[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         for (int i = 0; i < count; i++) uvs[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
-        for (int i = 0; i < triangles; i++) indices[i] = reader.ReadInt32();
+        for (int i = 0; i < indexCount; i++) indices[i] = reader.ReadInt32();
 
         Mesh mesh = new Mesh { name = "potato_" + name };
         if (count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32; // More vertices than a 16-bit index covers
