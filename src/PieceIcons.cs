@@ -123,13 +123,12 @@ internal static class PieceIcons
             Sprite drawn = RenderManager.Instance.Render(new RenderManager.RenderRequest(go) { Rotation = rotation, Width = RenderSize, Height = RenderSize, UseCache = false });
             if (drawn == null || drawn.texture == null) { Debug.LogWarning("[PotatoPets] Icon " + name + " not drawn; using a borrowed one."); return null; }
 
-            int size = PieceIcons.Size;
-            Texture2D output = new Texture2D(size, size, TextureFormat.RGBA32, false);
-            output.SetPixels(PieceIcons.Fitted(drawn.texture));
+            Texture2D output = new Texture2D(Size, Size, TextureFormat.RGBA32, false);
+            output.SetPixels(Fitted(drawn.texture));
             output.Apply();
 
             // The sprite covers the whole 128-pixel texture with its pivot at the centre.
-            Sprite sprite = Sprite.Create(output, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
+            Sprite sprite = Sprite.Create(output, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f));
             sprite.name = name + "_icon";
             return sprite;
         }
