@@ -61,9 +61,9 @@ internal static class Statues
             CraftingStation = "piece_stonecutter",
             Requirements = new[] { new RequirementConfig("Stone", pet.Stone, 0, true) },
         };
-        CustomPiece piece = new CustomPiece(pet.Prefab, template, config);
+        CustomPiece customPiece = new CustomPiece(pet.Prefab, template, config);
 
-        GameObject go = piece.PiecePrefab;
+        GameObject go = customPiece.PiecePrefab;
         if (!go) { Debug.LogWarning("[PotatoPets] " + template + " not found; no " + pet.Prefab + "."); return; }
 
         PieceLook look = new PieceLook(pet.Model, brightness: 1f, shine: 0f, valueNoise: 0f);
@@ -98,21 +98,21 @@ internal static class Statues
         LODGroup lod = go.GetComponent<LODGroup>();
         if (lod) UnityEngine.Object.DestroyImmediate(lod); // The pillar's LOD group would point at renderers that are gone
 
-        Piece piece2 = go.GetComponent<Piece>();
+        Piece piece = go.GetComponent<Piece>();
         // The statue gives no comfort and can be placed somewhere other than the ground.
-        if (piece2) { piece2.m_comfort = 0; piece2.m_groundOnly = false; }
+        if (piece) { piece.m_comfort = 0; piece.m_groundOnly = false; }
         go.AddComponent<ShipSteady>(); // Spared support damage while on a ship
 
-        if (piece2)
+        if (piece)
         {
             // Drawn only after the model is in place; a null icon leaves the pillar's own icon.
             Sprite icon = PieceIcons.FromRenderers(pet.Prefab, go, Quaternion.Euler(10f, 30f, 0f));
-            if (icon) piece2.m_icon = icon;
+            if (icon) piece.m_icon = icon;
 
             Plugin.Debug("Statue " + pet.Prefab + ": " + mesh.vertexCount + " vertices, " + mesh.triangles.Length / 3 + " triangles, height " + height.ToString("0.00") + " m, icon " + (bool)icon);
         }
 
         // Registered last, once the prefab is fully built.
-        PieceManager.Instance.AddPiece(piece);
+        PieceManager.Instance.AddPiece(customPiece);
     }
 }
