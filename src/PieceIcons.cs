@@ -121,7 +121,7 @@ internal static class PieceIcons
             go.transform.position = new Vector3(0f, -5000f, 0f);
             // UseCache false makes every call render afresh.
             Sprite drawn = RenderManager.Instance.Render(new RenderManager.RenderRequest(go) { Rotation = rotation, Width = RenderSize, Height = RenderSize, UseCache = false });
-            if (drawn == null || drawn.texture == null) { Debug.LogWarning("[PotatoPets] Icon " + name + " not drawn; using a borrowed one."); return null; }
+            if (drawn == null || drawn.texture == null) { Debug.LogWarning(Plugin.Tag + " Icon " + name + " not drawn; using a borrowed one."); return null; }
 
             Texture2D output = new Texture2D(Size, Size, TextureFormat.RGBA32, false);
             output.SetPixels(Fitted(drawn.texture));
@@ -134,7 +134,7 @@ internal static class PieceIcons
         }
         catch (System.Exception e)
         {
-            Debug.LogWarning("[PotatoPets] Icon " + name + " not drawn: " + e.Message);
+            Debug.LogWarning(Plugin.Tag + " Icon " + name + " not drawn: " + e.Message);
             return null;
         }
     }

@@ -48,7 +48,7 @@ internal static class Statues
     private static void Make(Pet pet)
     {
         Mesh mesh = Assets.LoadMesh(pet.Model, 1f);
-        if (!mesh) { Debug.LogWarning("[PotatoPets] The " + pet.Model + " model is missing; no " + pet.Prefab + "."); return; }
+        if (!mesh) { Debug.LogWarning(Plugin.Tag + " The " + pet.Model + " model is missing; no " + pet.Prefab + "."); return; }
 
         // The vanilla stone pillar, stripped of its children and colliders below
         const string template = "stone_pillar";
@@ -64,7 +64,7 @@ internal static class Statues
         CustomPiece customPiece = new CustomPiece(pet.Prefab, template, config);
 
         GameObject go = customPiece.PiecePrefab;
-        if (!go) { Debug.LogWarning("[PotatoPets] " + template + " not found; no " + pet.Prefab + "."); return; }
+        if (!go) { Debug.LogWarning(Plugin.Tag + " " + template + " not found; no " + pet.Prefab + "."); return; }
 
         PieceLook look = new PieceLook(pet.Model, brightness: 1f, shine: 0f, valueNoise: 0f);
 
