@@ -64,7 +64,7 @@ public class Plugin : BaseUnityPlugin
 
     private static void AddTranslations()
     {
-        Jotunn.Entities.CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
+        CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
         string english = "English";
 
         // These keys match the $ tokens used in the PieceConfig of Statues.
